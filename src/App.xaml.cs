@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DorriRen;
+
+public partial class App : Application
+{
+}
