@@ -18,7 +18,8 @@ namespace DorriRen;
 /// </summary>
 public partial class MainWindow
 {
-    private static readonly string CloudPath = "https://backend.example/storage/v1/object/public/IxveDor/";
+    private static readonly string CloudPath =
+        Environment.GetEnvironmentVariable("IxveDorCloudPath") ?? "https://backend.example/storage/v1/object/public/IxveDor/";
 
     public MainWindow()
     {
@@ -48,7 +49,7 @@ public partial class MainWindow
         try
         {
             var myPing = new Ping();
-            var host = "203.0.113.10";
+            var host = Environment.GetEnvironmentVariable("IxveDorPingHost") ?? "203.0.113.10";
             var reply = myPing.Send(host);
             if (reply == null || reply.Status != IPStatus.Success)
             {
