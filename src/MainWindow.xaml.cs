@@ -261,6 +261,7 @@ public partial class MainWindow
                                 {
                                     vm.ErrorText =
                                         $"Не удалось удалить IxveDor {version}. Убедитесь, что у Вас закрыт программный продукт Autodesk Revit {version}!";
+                                    InstallStartButton.IsEnabled = true;
                                     return;
                                 }
                             }
@@ -301,6 +302,7 @@ public partial class MainWindow
                                         {
                                             vm.ErrorText =
                                                 $"Не удалось развернуть IxveDor {version}, убедитесь, что папка {installDirectory} доступна и у Вас закрыт программный продукт Autodesk Revit {version}!";
+                                            InstallStartButton.IsEnabled = true;
                                             return;
                                         }
                                     }
