@@ -26,9 +26,14 @@ public partial class MainWindow
         InitializeComponent();
         var vm = new ViewModel();
         DataContext = vm;
-        CheckConnection();
-        GetAvailbaleVersions();
-        vm.IsInstalled = FindAnyIxvedor();
+        _ = CheckConnection();
+        InstallStartButton.IsEnabled = DeleteStartButton.IsEnabled = false;
+        Loaded += async (_, _) =>
+        {
+            await GetAvailbaleVersions();
+            vm.IsInstalled = FindAnyIxvedor();
+            InstallStartButton.IsEnabled = DeleteStartButton.IsEnabled = true;
+        };
     }
 
     private void Move(object sender, MouseButtonEventArgs e)
@@ -44,13 +49,13 @@ public partial class MainWindow
         Close();
     }
 
-    private static bool CheckConnection()
+    private static async Task<bool> CheckConnection()
     {
         try
         {
             var myPing = new Ping();
             var host = Environment.GetEnvironmentVariable("IxveDorPingHost") ?? "203.0.113.10";
-            var reply = myPing.Send(host);
+            var reply = await myPing.SendPingAsync(host);
             if (reply == null || reply.Status != IPStatus.Success)
             {
                 return false;
@@ -64,7 +69,7 @@ public partial class MainWindow
         }
     }
 
-    private void GetAvailbaleVersions()
+    private async Task GetAvailbaleVersions()
     {
         if (DataContext is ViewModel vm)
         {
@@ -75,7 +80,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    using var stream = client.GetStreamAsync(CloudPath + i + "/IxveDor.zip").Result;
+                    using var stream = await client.GetStreamAsync(CloudPath + i + "/IxveDor.zip");
                     vm.Versions.Add(i);
                 }
                 catch
@@ -202,9 +207,9 @@ public partial class MainWindow
             var percent = 10;
             ProgressStatusUpdate("Проверка соединения и доступа к облаку...", percent);
             await Task.Delay(200);
-            if (CheckConnection())
+            if (await CheckConnection())
             {
-                GetAvailbaleVersions();
+                await GetAvailbaleVersions();
                 foreach (var version in vm.Versions)
                 {
                     var settingsDirectoryGeneral =
