@@ -30,7 +30,7 @@ public partial class MainWindow
         InstallStartButton.IsEnabled = DeleteStartButton.IsEnabled = false;
         Loaded += async (_, _) =>
         {
-            await GetAvailbaleVersions();
+            await GetAvailableVersions();
             vm.IsInstalled = FindAnyIxvedor();
             InstallStartButton.IsEnabled = DeleteStartButton.IsEnabled = true;
         };
@@ -69,7 +69,7 @@ public partial class MainWindow
         }
     }
 
-    private async Task GetAvailbaleVersions()
+    private async Task GetAvailableVersions()
     {
         if (DataContext is ViewModel vm)
         {
@@ -139,7 +139,7 @@ public partial class MainWindow
         if (dc is ViewModel vm)
         {
             InstallStartButton.IsEnabled = false;
-            RefeshInterface();
+            RefreshInterface();
             var countVersions = FindRevitVersions();
             if (countVersions > 0)
             {
@@ -159,7 +159,7 @@ public partial class MainWindow
         object dc = DataContext;
         if (dc is ViewModel vm)
         {
-            RefeshInterface();
+            RefreshInterface();
             var countVersions = FindRevitVersions();
             if (countVersions > 0)
             {
@@ -209,7 +209,7 @@ public partial class MainWindow
             await Task.Delay(200);
             if (await CheckConnection())
             {
-                await GetAvailbaleVersions();
+                await GetAvailableVersions();
                 foreach (var version in vm.Versions)
                 {
                     var settingsDirectoryGeneral =
@@ -463,10 +463,10 @@ public partial class MainWindow
 
     private void PluginChange(object sender, SelectionChangedEventArgs e)
     {
-        RefeshInterface();
+        RefreshInterface();
     }
 
-    private void RefeshInterface()
+    private void RefreshInterface()
     {
         if (DataContext is ViewModel vm)
         {
