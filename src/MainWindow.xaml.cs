@@ -53,9 +53,9 @@ public partial class MainWindow
     {
         try
         {
-            var myPing = new Ping();
+            var ping = new Ping();
             var host = Environment.GetEnvironmentVariable("IxveDorPingHost") ?? "203.0.113.10";
-            var reply = await myPing.SendPingAsync(host);
+            var reply = await ping.SendPingAsync(host);
             if (reply == null || reply.Status != IPStatus.Success)
             {
                 return false;
@@ -135,8 +135,7 @@ public partial class MainWindow
 
     private async void InstallStart(object sender, RoutedEventArgs e)
     {
-        object dc = DataContext;
-        if (dc is ViewModel vm)
+        if (DataContext is ViewModel vm)
         {
             InstallStartButton.IsEnabled = false;
             RefreshInterface();
@@ -156,8 +155,7 @@ public partial class MainWindow
 
     private async void DeleteStart(object sender, RoutedEventArgs e)
     {
-        object dc = DataContext;
-        if (dc is ViewModel vm)
+        if (DataContext is ViewModel vm)
         {
             RefreshInterface();
             var countVersions = FindRevitVersions();
@@ -185,14 +183,14 @@ public partial class MainWindow
     {
         try
         {
-            Progress.Dispatcher.Invoke(new Action(delegate
+            Progress.Dispatcher.Invoke(() =>
             {
                 Progress.Value = value;
-            }));
-            Progress.Dispatcher.Invoke(new Action(delegate
+            });
+            Progress.Dispatcher.Invoke(() =>
             {
                 ProgressText.Text = text;
-            }));
+            });
         }
         catch
         {
@@ -343,7 +341,7 @@ public partial class MainWindow
                     }
                 }
 
-                ProgressStatusUpdate($"Продукт IxveDor успешно установлен!", 100);
+                ProgressStatusUpdate("Продукт IxveDor успешно установлен!", 100);
                 await Task.Delay(100);
                 vm.SuccessInstalled = true;
                 vm.IsInstalled = FindAnyIxvedor();
@@ -437,7 +435,7 @@ public partial class MainWindow
                 }
             }
 
-            ProgressStatusUpdate($"Продукт IxveDor успешно удален!", 100);
+            ProgressStatusUpdate("Продукт IxveDor успешно удален!", 100);
             await Task.Delay(200);
             vm.IsInstalled = FindAnyIxvedor();
         }
